@@ -26,6 +26,7 @@ internal static class HttpUtils
         }
 
         services.AddHttpClient();
+        services.AddHttpContextAccessor();
 
         // maps
         var maps = httpSection
@@ -99,7 +100,7 @@ internal static class HttpUtils
     }
 
 
-    internal static void LogHttpException<TRequest>(this ILogger logger, HttpRequestMessage message, TRequest request, MessageResponse exception, HttpStatusCode code, double duration)
+    internal static void LogHttpException<TRequest>(this ILogger logger, HttpRequestMessage message, TRequest request, MessageResponse? exception, HttpStatusCode code, double duration)
     {
         logger.LogWarning("[HTTP-CLIENT] call {HttpUrl} exception with {@HttpStatusCode} in duration {@HttpDuration}", message.RequestUri, code, duration);
     }

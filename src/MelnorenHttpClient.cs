@@ -5,10 +5,13 @@ global using Melnoren.Exceptions;
 global using System.Net;
 global using Microsoft.Extensions.Primitives;
 
+using System.Diagnostics;
+
 using Melnoren.Models;
 
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 
 using Newtonsoft.Json;
 
@@ -265,15 +268,26 @@ public abstract class MelnorenHttpClient<TRequest, TResponse> where TRequest : c
     public async Task<TResponse> ExecuteAsync(TRequest message, CancellationToken cancellation = default)
     {
         var request = await CreateRequestMessage(_path, message);
+        var logger = _provider.GetRequiredService<ILoggerFactory>().CreateLogger(GetType());
+        var watch = Stopwatch.StartNew();
         // A new client is taken per call, so the header preparation runs every time.
         // ResponseContentRead buffers the whole body, which lets the error readers and GetResponse
         // both read the content.
         var response = await (await GetClient()).SendAsync(request, HttpCompletionOption.ResponseContentRead, cancellation);
+        var duration = watch.Elapsed.TotalMilliseconds;
+
+        if (response.StatusCode >= HttpStatusCode.BadRequest)
+        {
+            logger.LogHttpException(request, message, await GetHttpMessageResponse(response, cancellation), response.StatusCode, duration);
+        }
 
         // Must come before GetResponse so that error bodies are never handed to the typed reader.
         await CheckResponse(response, cancellation);
 
-        return await GetResponse(response, cancellation);
+        var result = await GetResponse(response, cancellation);
+        logger.LogHttpInformation(request, message, result, response.StatusCode, duration);
+
+        return result;
     }
 
     #endregion

@@ -1,6 +1,8 @@
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 
+[assembly: HostingStartup(typeof(Melnoren.Http.Hostings.HttpHostingStartup))]
+
 namespace Melnoren.Http.Hostings;
 
 /// <summary>

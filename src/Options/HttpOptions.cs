@@ -32,6 +32,8 @@ internal class HttpOptions
     {
         _section = section;
         section.Bind(this);
+        // The short form "key": "http://..." is the url alone.
+        Url = section.Value ?? Url;
 
     }
 

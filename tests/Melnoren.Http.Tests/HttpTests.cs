@@ -2,9 +2,11 @@ using System.Text;
 
 using Melnoren.Exceptions;
 
+using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Diagnostics.HealthChecks;
+using Microsoft.Extensions.Logging;
 
 using Xunit;
 
@@ -96,5 +98,57 @@ public class HttpTests
     {
         Assert.Equal("http://example.test/a/b", "http://example.test/".AppendUri("/a/b").ToString());
         Assert.Equal("http://example.test/a/b", new Uri("http://example.test/a/").AppendUri("b/").ToString());
+    }
+
+    [Fact]
+    public async Task Hosting_startup_registers_without_ConfigureHttp()
+    {
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions
+        {
+            Args = ["--hostingStartupAssemblies=Melnoren.Http", $"--http:remote:url={await Remote.Url}"],
+        });
+        await using var app = builder.Build();
+        using var scope = app.Services.CreateScope();
+
+        Assert.Equal("/echo/f|", await scope.ServiceProvider.GetRequiredService<TextClient>().ExecuteAsync("f"));
+        var report = await app.Services.GetRequiredService<HealthCheckService>().CheckHealthAsync();
+        Assert.Equal(HealthStatus.Healthy, report.Entries["ms-remote"].Status);
+    }
+
+    [Fact]
+    public async Task A_plain_string_entry_is_the_url_with_its_check()
+    {
+        var provider = await Remote.BuildAsync(new() { ["http:short"] = await Remote.Url });
+
+        Assert.Equal("/echo/g|", await provider.GetRequiredService<ShortClient>().ExecuteAsync("g"));
+        var report = await provider.GetRequiredService<HealthCheckService>().CheckHealthAsync();
+        Assert.Equal(HealthStatus.Healthy, report.Entries["ms-short"].Status);
+    }
+
+    [Fact]
+    public async Task Authorization_forwarding_passes_the_incoming_header_on()
+    {
+        var builder = WebApplication.CreateBuilder();
+        builder.Configuration["http:remote:url"] = await Remote.Url;
+        builder.ConfigureHttp();
+        var url = await Remote.StartAsync(builder, app => app.MapGet("/call", (ForwardClient client) => client.ExecuteAsync("h")));
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", "t1");
+
+        Assert.Equal("/echo/h|Bearer t1", await http.GetStringAsync($"{url}/call"));
+    }
+
+    [Fact]
+    public async Task Each_call_is_logged_with_its_status()
+    {
+        var logs = new CaptureLogger();
+        var provider = await Remote.BuildAsync(more: services => services.AddLogging(x => x.AddProvider(logs)));
+
+        await provider.GetRequiredService<TextClient>().ExecuteAsync("i");
+        await Assert.ThrowsAsync<CaughtException>(() => provider.GetRequiredService<StatusClient>().ExecuteAsync("500"));
+        var url = await Remote.Url;
+        Assert.Equal(
+            [$"Information: [HTTP-CLIENT] Call {url}/echo/i complete with OK", $"Warning: [HTTP-CLIENT] call {url}/status/500 exception with InternalServerError"],
+            logs.Lines.Where(x => x.Contains("[HTTP-CLIENT]")).Select(x => x[..x.IndexOf(" in duration")]));
     }
 }

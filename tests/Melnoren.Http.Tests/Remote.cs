@@ -1,3 +1,5 @@
+using System.Collections.Concurrent;
+
 using Melnoren.Http;
 
 using Microsoft.AspNetCore.Builder;
@@ -5,6 +7,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 
 namespace Melnoren.Http.Tests;
 
@@ -93,4 +96,37 @@ public class OverrideClient(IServiceProvider provider) : StringHttpClient<string
 
     protected override Task<HttpRequestMessage> CreateRequestMessage(Uri url, string request)
         => Remote.Get(url, $"{request}?q={GetConfig("q")}&extra={GetSectionConfig("extra")}");
+}
+
+public class ShortClient(IServiceProvider provider) : StringHttpClient<string>(provider, "short", "/echo")
+{
+    protected override Task<HttpRequestMessage> CreateRequestMessage(Uri url, string request) => Remote.Get(url, request);
+}
+
+public class ForwardClient(IServiceProvider provider) : StringHttpClient<string>(provider, "remote", "/echo")
+{
+    protected override bool AuthorizationForwarding => true;
+
+    protected override Task<HttpRequestMessage> CreateRequestMessage(Uri url, string request) => Remote.Get(url, request);
+}
+
+/// <summary>
+/// Keeps each log line with its level.
+/// </summary>
+internal class CaptureLogger : ILoggerProvider, ILogger
+{
+    internal readonly ConcurrentQueue<string> Lines = new();
+
+    public ILogger CreateLogger(string categoryName) => this;
+
+    public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+
+    public bool IsEnabled(LogLevel logLevel) => true;
+
+    public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
+        => Lines.Enqueue($"{logLevel}: {formatter(state, exception)}");
+
+    public void Dispose()
+    {
+    }
 }
