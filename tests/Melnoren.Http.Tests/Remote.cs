@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
 
-using Melnoren.Http;
-
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
