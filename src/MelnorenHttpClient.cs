@@ -74,7 +74,8 @@ public abstract class StreamHttpClient<TRequest> : MelnorenHttpClient<TRequest, 
 
     /// <inheritdoc />
     protected sealed override async Task<Stream> GetResponse(HttpResponseMessage response, CancellationToken cancellation)
-     => await response.Content.ReadAsStreamAsync(cancellation);
+     // A stream of its own, as the response and its content stream are disposed when ExecuteAsync returns.
+     => new MemoryStream(await response.Content.ReadAsByteArrayAsync(cancellation), false);
 }
 
 /// <summary>
@@ -157,7 +158,8 @@ public abstract class MelnorenHttpClient<TRequest, TResponse> where TRequest : c
     #region Abstract
 
     /// <summary>
-    /// Runs only after CheckResponse has passed, so implementations see success codes only.
+    /// Runs only after CheckResponse has passed, so implementations see success codes only. The
+    /// response is disposed when ExecuteAsync returns, so nothing read from it may stay tied to it.
     /// </summary>
     protected abstract Task<TResponse> GetResponse(HttpResponseMessage response, CancellationToken cancellation);
 
@@ -267,13 +269,13 @@ public abstract class MelnorenHttpClient<TRequest, TResponse> where TRequest : c
     /// </summary>
     public async Task<TResponse> ExecuteAsync(TRequest message, CancellationToken cancellation = default)
     {
-        var request = await CreateRequestMessage(_path, message);
+        using var request = await CreateRequestMessage(_path, message);
         var logger = _provider.GetRequiredService<ILoggerFactory>().CreateLogger(GetType());
         var watch = Stopwatch.StartNew();
         // A new client is taken per call, so the header preparation runs every time.
         // ResponseContentRead buffers the whole body, which lets the error readers and GetResponse
         // both read the content.
-        var response = await (await GetClient()).SendAsync(request, HttpCompletionOption.ResponseContentRead, cancellation);
+        using var response = await (await GetClient()).SendAsync(request, HttpCompletionOption.ResponseContentRead, cancellation);
         var duration = watch.Elapsed.TotalMilliseconds;
 
         if (response.StatusCode >= HttpStatusCode.BadRequest)

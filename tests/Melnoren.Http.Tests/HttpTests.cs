@@ -76,6 +76,16 @@ public class HttpTests
     }
 
     [Fact]
+    public async Task A_call_that_throws_on_its_status_disposes_its_request_and_response()
+    {
+        var client = (await Remote.BuildAsync()).GetRequiredService<KeepingClient>();
+
+        await Assert.ThrowsAsync<CaughtException>(() => client.ExecuteAsync("404"));
+        await Assert.ThrowsAsync<ObjectDisposedException>(() => client.Request!.Content!.ReadAsStringAsync());
+        await Assert.ThrowsAsync<ObjectDisposedException>(() => client.Response!.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
     public async Task A_name_not_under_http_fails_at_construction_with_code_960()
     {
         var provider = await Remote.BuildAsync();

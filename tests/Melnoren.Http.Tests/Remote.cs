@@ -109,6 +109,21 @@ public class ForwardClient(IServiceProvider provider) : StringHttpClient<string>
 }
 
 /// <summary>
+/// Keeps the request that it sends and the error response that it sees.
+/// </summary>
+public class KeepingClient(IServiceProvider provider) : StringHttpClient<string>(provider, "remote", "/status")
+{
+    internal HttpRequestMessage? Request;
+    internal HttpResponseMessage? Response;
+
+    protected override Task<HttpRequestMessage> CreateRequestMessage(Uri url, string request)
+        => Task.FromResult(Request = new HttpRequestMessage(HttpMethod.Get, url.AppendUri(request)) { Content = new StringContent("body") });
+
+    protected override Task ThrowNotFound(HttpResponseMessage response, CancellationToken cancellation = default)
+        => base.ThrowNotFound(Response = response, cancellation);
+}
+
+/// <summary>
 /// Keeps each log line with its level.
 /// </summary>
 internal class CaptureLogger : ILoggerProvider, ILogger
