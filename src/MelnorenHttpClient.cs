@@ -7,6 +7,7 @@ global using Microsoft.Extensions.Primitives;
 
 using System.Diagnostics;
 
+using Melnoren.Http.Constants;
 using Melnoren.Models;
 
 using Microsoft.AspNetCore.Http;
@@ -215,7 +216,7 @@ public abstract class MelnorenHttpClient<TRequest, TResponse> where TRequest : c
         var error = await GetHttpMessageResponse(response, cancellation);
         error?.ThrowUncaughtException();
 
-        throw new CaughtException("401", "Bạn chưa được xác thực vào hệ thống");
+        throw new CaughtException("401", HttpConstants.MESSAGE_UNAUTHORIZED);
     }
 
     protected virtual async Task ThrowForbidden(HttpResponseMessage response, CancellationToken cancellation = default)
@@ -223,7 +224,7 @@ public abstract class MelnorenHttpClient<TRequest, TResponse> where TRequest : c
         var error = await GetHttpMessageResponse(response, cancellation);
         error?.ThrowUncaughtException();
 
-        throw new CaughtException("403", "Bạn không có quyền truy cập vào hệ thống");
+        throw new CaughtException("403", HttpConstants.MESSAGE_FORBIDDEN);
     }
 
     protected virtual async Task ThrowNotFound(HttpResponseMessage response, CancellationToken cancellation = default)
@@ -231,7 +232,7 @@ public abstract class MelnorenHttpClient<TRequest, TResponse> where TRequest : c
         var error = await GetHttpMessageResponse(response, cancellation);
         error?.ThrowUncaughtException();
 
-        throw new CaughtException("404", "Hệ thống gặp sự cố về kết nối. Vui lòng liên hệ quản trị viên");
+        throw new CaughtException("404", HttpConstants.MESSAGE_NOT_FOUND);
     }
 
     protected virtual async Task ThrowCaughtError(HttpResponseMessage response, CancellationToken cancellation = default)
@@ -239,7 +240,7 @@ public abstract class MelnorenHttpClient<TRequest, TResponse> where TRequest : c
         var error = await GetHttpMessageResponse(response, cancellation);
         error?.ThrowUncaughtException();
 
-        throw new CaughtException("400", "Có lỗi về kết nối, vui lòng liên hệ quản trị viên");
+        throw new CaughtException("400", HttpConstants.MESSAGE_INTERNAL_SERVER_ERROR);
     }
 
     protected virtual async Task ThrowInternalServerError(HttpResponseMessage response, CancellationToken cancellation = default)
@@ -247,7 +248,7 @@ public abstract class MelnorenHttpClient<TRequest, TResponse> where TRequest : c
         var error = await GetHttpMessageResponse(response, cancellation);
         error?.ThrowUncaughtException();
 
-        throw new CaughtException("500", "Có lỗi về kết nối, vui lòng liên hệ quản trị viên");
+        throw new CaughtException("500", HttpConstants.MESSAGE_INTERNAL_SERVER_ERROR);
     }
 
     #endregion
@@ -389,7 +390,7 @@ public abstract class MelnorenHttpClient<TRequest, TResponse> where TRequest : c
         var options = maps.GetValueOrDefault(name);
 
         // An unknown name fails at construction with code 960, not at the first call.
-        return options ?? throw new UncaughtException("960", $"Chưa cấu hình để kết nối đến hệ thống ({name})");
+        return options ?? throw new UncaughtException("960", string.Format(HttpConstants.MESSAGE_MISSING_CONFIG, name));
 
 
 
