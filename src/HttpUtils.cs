@@ -1,5 +1,3 @@
-using System.Data;
-
 using Melnoren.Http.Healths;
 using Melnoren.Http.Options;
 using Melnoren.Models;
@@ -80,7 +78,6 @@ internal static class HttpUtils
         // later are not registered.
         foreach (var type in AppDomain.CurrentDomain.GetAssemblies()
                    .SelectMany(x => x.DefinedTypes)
-                   .ToList()
                    .Where(x => x.IsBasedOn(typeof(MelnorenHttpClient<,>)) && !x.IsAbstract)
                    .ToList())
         {
