@@ -13,7 +13,7 @@ public static class HttpExtensions
     /// </summary>
     /// <example>
     /// 
-    /// use for this in app.settings.json/
+    /// use for this in appsettings.json
     /// 
     /// <code>
     /// "http": {
@@ -37,7 +37,7 @@ public static class HttpExtensions
     /// </summary>
     /// <example>
     /// 
-    /// use for this in app.settings.json/
+    /// use for this in appsettings.json
     /// 
     /// <code>
     /// "http": {

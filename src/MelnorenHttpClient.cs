@@ -39,7 +39,7 @@ public abstract class JsonHttpClient<TRequest, TResponse> : MelnorenHttpClient<T
 }
 
 /// <summary>
-/// <inheritdoc cref="ByteArrayHttpClient{TRequest}"/>
+/// <inheritdoc cref="MelnorenHttpClient{TRequest,TResponse}"/>
 /// </summary>
 public abstract class ByteArrayHttpClient<TRequest> : MelnorenHttpClient<TRequest, byte[]> where TRequest : class
 {
@@ -59,7 +59,7 @@ public abstract class ByteArrayHttpClient<TRequest> : MelnorenHttpClient<TReques
 }
 
 /// <summary>
-/// <inheritdoc cref="StreamHttpClient{TRequest}"/>
+/// <inheritdoc cref="MelnorenHttpClient{TRequest,TResponse}"/>
 /// </summary>
 public abstract class StreamHttpClient<TRequest> : MelnorenHttpClient<TRequest, Stream> where TRequest : class
 {
@@ -80,7 +80,7 @@ public abstract class StreamHttpClient<TRequest> : MelnorenHttpClient<TRequest, 
 }
 
 /// <summary>
-/// <inheritdoc cref="StringHttpClient{TRequest}"/>
+/// <inheritdoc cref="MelnorenHttpClient{TRequest,TResponse}"/>
 /// </summary>
 public abstract class StringHttpClient<TRequest> : MelnorenHttpClient<TRequest, string> where TRequest : class
 {
@@ -175,7 +175,7 @@ public abstract class MelnorenHttpClient<TRequest, TResponse> where TRequest : c
 
     /// <summary>
     /// Khai báo cấu hình trực tiếp từ <see cref="IConfigurationSection"/> ứng với urls.
-    /// <para>Nếu không khai báo, mặc định <see cref="Melnoren.Http.Options.HttpOptions"/>  sẽ được cấu hình tự động từ <see cref="HttpOptions.SectionName"/>.</para>
+    /// <para>Nếu không khai báo, mặc định <see cref="Melnoren.Http.Options.HttpOptions"/>  sẽ được cấu hình tự động từ section <c>"http"</c>.</para>
     /// </summary>
     /// <example>
     /// <code>protected override bool ConfigureOptions(out IConfigurationSection section)
@@ -266,7 +266,7 @@ public abstract class MelnorenHttpClient<TRequest, TResponse> where TRequest : c
     #region Execute
 
     /// <summary>
-    /// Bắt buích gọi
+    /// Bắt buộc gọi
     /// </summary>
     public async Task<TResponse> ExecuteAsync(TRequest message, CancellationToken cancellation = default)
     {

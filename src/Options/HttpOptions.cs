@@ -43,7 +43,7 @@ internal class HttpOptions
     internal bool IsConfigured => !string.IsNullOrEmpty(Url);
 
     /// <summary>
-    /// Lấy section del lệnh gọi
+    /// Lấy section của lệnh gọi
     /// </summary>
     internal IConfigurationSection GetSection() => _section;
 
