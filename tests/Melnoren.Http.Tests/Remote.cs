@@ -116,8 +116,12 @@ public class KeepingClient(IServiceProvider provider) : StringHttpClient<string>
     internal HttpRequestMessage? Request;
     internal HttpResponseMessage? Response;
 
-    protected override Task<HttpRequestMessage> CreateRequestMessage(Uri url, string request)
-        => Task.FromResult(Request = new HttpRequestMessage(HttpMethod.Get, url.AppendUri(request)) { Content = new StringContent("body") });
+    protected override async Task<HttpRequestMessage> CreateRequestMessage(Uri url, string request)
+    {
+        Request = await Remote.Get(url, request);
+        Request.Content = new StringContent("body");
+        return Request;
+    }
 
     protected override Task ThrowNotFound(HttpResponseMessage response, CancellationToken cancellation = default)
         => base.ThrowNotFound(Response = response, cancellation);
